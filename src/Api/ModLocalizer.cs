@@ -42,7 +42,7 @@ namespace GraveyardKeeper2LocalizationAPI.Api
             string json = File.ReadAllText(jsonPath);
             // Top level maps language codes to flat key/text objects; a language set to null is
             // skipped below.
-            Dictionary<string, Dictionary<string, string>?>? parsed = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>?>>(json);
+            IgnoreCaseDictionary<IgnoreCaseDictionary<string>?>? parsed = JsonConvert.DeserializeObject<IgnoreCaseDictionary<IgnoreCaseDictionary<string>?>>(json);
             if (parsed == null)
             {
                 throw new InvalidDataException("Localization JSON must contain an object.");
@@ -54,7 +54,7 @@ namespace GraveyardKeeper2LocalizationAPI.Api
             }
 
             _localizations.Clear();
-            foreach (KeyValuePair<string, Dictionary<string, string>?> language in parsed)
+            foreach (KeyValuePair<string, IgnoreCaseDictionary<string>?> language in parsed)
             {
                 if (!string.IsNullOrWhiteSpace(language.Key) && language.Value != null)
                 {
@@ -170,6 +170,14 @@ namespace GraveyardKeeper2LocalizationAPI.Api
             catch (FormatException)
             {
                 return text;
+            }
+        }
+
+        private sealed class IgnoreCaseDictionary<TValue> : Dictionary<string, TValue>
+        {
+            public IgnoreCaseDictionary()
+                : base(StringComparer.OrdinalIgnoreCase)
+            {
             }
         }
     }
