@@ -113,7 +113,7 @@ namespace BepInEx.Configuration
 
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
-        public object? BoxedValue { get; set; }
+        public object? BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase

@@ -28,15 +28,14 @@ namespace GraveyardKeeper2LocalizationAPI.Tests
             public string Description => "Other description";
         }
 
-        private static string Start(string settings)
+        private static string Capture(Action action)
         {
-            PlayerPrefs.SetString("settings", settings);
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
             try
             {
-                typeof(GraveyardKeeper2LocalizationAPI).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(new GraveyardKeeper2LocalizationAPI(), null);
+                action();
             }
             finally
             {
@@ -46,11 +45,17 @@ namespace GraveyardKeeper2LocalizationAPI.Tests
             return output.ToString();
         }
 
-        private static ModLocalizer Load(string json, string guid = "test.mod")
+        private static string Start(string settings)
+        {
+            PlayerPrefs.SetString("settings", settings);
+            return Capture(() => typeof(GraveyardKeeper2LocalizationAPI).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(new GraveyardKeeper2LocalizationAPI(), null));
+        }
+
+        private static ModLocalizer Load(string json)
         {
             string path = Path.GetTempFileName();
             File.WriteAllText(path, json);
-            ModLocalizer localizer = LocalizationApi.For(guid);
+            ModLocalizer localizer = LocalizationApi.For("test.mod");
             localizer.RegisterJson(path);
             return localizer;
         }
@@ -89,24 +94,14 @@ namespace GraveyardKeeper2LocalizationAPI.Tests
             Action<string> recording = code => received = code;
             LocalizationApi.LanguageChanged += failing;
             LocalizationApi.LanguageChanged += recording;
-            StringWriter output = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                GameSettings.ChangeLanguage("ru");
-            }
-            finally
-            {
-                Console.SetOut(console);
-                LocalizationApi.LanguageChanged -= failing;
-                LocalizationApi.LanguageChanged -= recording;
-            }
+            string output = Capture(() => GameSettings.ChangeLanguage("ru"));
+            LocalizationApi.LanguageChanged -= failing;
+            LocalizationApi.LanguageChanged -= recording;
 
             Assert.Equal("ru", received);
             Assert.True(LocalizationApi.TryGetCurrentGameLanguage(out string? language));
             Assert.Equal("ru", language);
-            Assert.Contains("Language change callback failed: System.InvalidOperationException: broken mod", output.ToString());
+            Assert.Contains("Language change callback failed: System.InvalidOperationException: broken mod", output);
         }
 
         [Fact]
