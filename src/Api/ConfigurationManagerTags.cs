@@ -273,10 +273,10 @@ namespace GraveyardKeeper2LocalizationAPI.Api
                 if (string.Equals(propertyName, "DisplayName", StringComparison.Ordinal) &&
                     string.Equals(tag?.GetType().Name, "ConfigurationManagerAttributes", StringComparison.Ordinal))
                 {
-                    string? disposableDisplayName = tag!.GetType().GetField("DispName")?.GetValue(tag) as string;
-                    if (!string.IsNullOrWhiteSpace(disposableDisplayName))
+                    string? dispName = tag!.GetType().GetField("DispName")?.GetValue(tag) as string;
+                    if (!string.IsNullOrWhiteSpace(dispName))
                     {
-                        attributeValue = disposableDisplayName;
+                        attributeValue = dispName;
                     }
                 }
             }
