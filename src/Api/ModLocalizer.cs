@@ -58,7 +58,7 @@ namespace GraveyardKeeper2LocalizationAPI.Api
             {
                 if (!string.IsNullOrWhiteSpace(language.Key) && language.Value != null)
                 {
-                    _localizations[language.Key] = language.Value!;
+                    _localizations[language.Key] = language.Value;
                 }
             }
         }
